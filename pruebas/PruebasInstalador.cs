@@ -64,6 +64,23 @@ namespace Pruebas
         }
 
         [Fact]
+        public void SiLaAnteriorNoPuedeVolverNoSeBorraNadaNiSeDiceQueNoCambio()
+        {
+            var e = Assert.Throws<InvalidOperationException>(() =>
+                Reemplazo.Instalar(destino, Armar, d => { }, () =>
+                {
+                    // La carpeta queda tomada: ni la anterior ni la nueva pueden volver a su lugar.
+                    Directory.Move(destino, Reemplazo.CarpetaNueva(destino));
+                    File.WriteAllText(destino, "");
+                    throw new Exception("registro");
+                }));
+
+            Assert.Contains("Vuelve a abrir este instalador", e.Message);
+            Assert.True(File.Exists(Path.Combine(Reemplazo.CarpetaAnterior(destino), "viejo.txt")));
+            Assert.True(File.Exists(Path.Combine(Reemplazo.CarpetaNueva(destino), "nuevo.txt")));
+        }
+
+        [Fact]
         public void SiFaltaAlgoNoSeCambiaNada()
         {
             var e = Assert.Throws<InvalidOperationException>(() =>

@@ -121,7 +121,13 @@ namespace RenlaRa.Instalador
             }
             if (Directory.Exists(anterior))
             {
-                try { Mover(anterior, destino); } catch { }
+                try { Mover(anterior, destino); }
+                catch
+                {
+                    // La anterior no pudo volver: la nueva queda en su lugar.
+                    try { Mover(nueva, destino); } catch { }
+                    return false;
+                }
             }
             BorrarSinFallar(nueva);
             return true;
