@@ -13,7 +13,7 @@ namespace RenlaRa
     // entrada de desinstalación, y borra la carpeta del programa unos segundos
     // después de cerrarse. Los datos del negocio NUNCA se borran desde aquí:
     // siguen guardados en
-    //     %LOCALAPPDATA%\RivadexContable
+    //     %LOCALAPPDATA%\RenlaRa
     // para que, si la persona reinstala, la información esté ahí de nuevo.
     internal static class Desinstalador
     {
